@@ -141,6 +141,11 @@ internal static partial class SysAudio {
         void ActivateCompleted(IActivateAudioInterfaceAsyncOperation op);
     }
 
+    [ComImport, InterfaceType(ComInterfaceType.InterfaceIsIUnknown),
+     Guid("94EA2B94-E9CC-49E0-C0FF-EE64CA8F5B90")]
+    interface IAgileObject {
+    }
+
     class Handler : IActivateAudioInterfaceCompletionHandler, IAgileObject {
         public int Hr;
         public object Client;
