@@ -115,7 +115,7 @@ internal static partial class SysAudio {
                 int bytes = (int)dataFrames * 4;
                 if (bytes > buf.Length) buf = new byte[bytes];
                 if ((dataFlags & AUDCLNT_BUFFERFLAGS_SILENT) != 0)
-                    System.Array.Clear(buf, 0, bytes);
+                    Array.Clear(buf, 0, bytes);
                 else
                     Marshal.Copy(data, buf, 0, bytes);
                 capture.ReleaseBuffer(dataFrames);
